@@ -88,7 +88,7 @@ namespace WAUMod {
 								if (data[0] == 'r' && UInt32.TryParse(data.Substring(1, data.IndexOf("|") - 2).Trim(), out num)) {
 									if (ulTemplate != "") {
 
-										rev = ulTemplate.Replace("%Changes%", AddonXML1) + rev;
+										rev = rev + ulTemplate.Replace("%Changes%", AddonXML1);
 										AddonXML1 = string.Empty;
 									}
 									ulTemplate = "<ul><li>" + data + "</li>%Changes%</ul>";
@@ -101,7 +101,7 @@ namespace WAUMod {
 						// Note: This is actually a result of concatinating all the revisions, putting the newest first.
 						// A nested list is created with each revision being a list item, and changes to that revision being nested in that revision as unordered lists.
 						// add in the last list of changes at the end
-						rev = ulTemplate.Replace("%Changes%", AddonXML1) + rev + ChangeLogTemplate;
+						rev = rev + ulTemplate.Replace("%Changes%", AddonXML1) + ChangeLogTemplate;
 
 						AddonXML += rev;
 

@@ -72,6 +72,7 @@ namespace WAUMod {
 					if (!destination.Exists) {
 						// dir doesn't exist, remove bits and replace with new folder
 						newFile.MoveTo(destination.FullName);
+						destination.Refresh();
 					} else {
 						// directory already exists, just delete the bits.
 						FileSystem.DeleteDirectory(newFile.FullName);
