@@ -139,7 +139,7 @@ namespace WAUMod
             {
                 configFile = Path.Combine(addonFolder, ADDON_SOURCE_INFO_FILE);
                 if (File.Exists(configFile))
-                    backupObject.Append(File.ReadAllText(configFile));
+                    backupObject.Append(Regex.Replace(File.ReadAllText(configFile), @"^<\?xml[^>]*\?>", ""));
             }
 
             #region Backup File Rotation
@@ -199,8 +199,11 @@ namespace WAUMod
         internal static rssAddonItem GetAddonItem(String addonName)
         {
             rssAddonItem theSource = null;
-            if (LocalLookup.ContainsKey(addonName))
-                return LocalLookup[addonName];
+            lock (oLookLock)
+            {
+                if (LocalLookup.ContainsKey(addonName))
+                    return LocalLookup[addonName];
+            }
 
             String sourceDir = WowEnvironment.GetAddonDirectory(addonName);
             lock (addonName)
@@ -649,7 +652,7 @@ namespace WAUMod
             {
                 List<String> items = new List<String>(File.ReadAllLines(manifestPath));
                 foreach (String item in items)
-                    if (!filesInNewVersion.Contains(item))
+                    if (!filesInNewVersion.Contains(item) && !item.EndsWith("/"))
                         File.Delete(Path.Combine(WowEnvironment.AddonsDirectory, item));
 
                 #region Remove Empty Directories

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml;
 using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
@@ -20,9 +21,11 @@ namespace WAUMod.Tests
             "r1 | alice | 2007-01-01 | 1 line\r\n\r\nFirst version\r\n" +
             "------------------------------------------------------------------------\r\n";
 
+        private const String SOURCE_DECLARATION = "<?xml version=\"1.0\" encoding=\"utf-8\"?>";
+
         private static void WritePackageZip(WowFolder wow, String zipName)
         {
-            wow.Write(zipName, "Pack/Pack.toc", "## Title: Pack", "Pack/.wau", "@Sub\r\nOther\r\n",
+            wow.Write(zipName, "Pack/", "", "Pack/Pack.toc", "## Title: Pack", "Pack/.wau", "@Sub\r\nOther\r\n",
                 "Pack/Sub/Sub.toc", "sub", "Pack/Other/Other.toc", "other");
         }
 
@@ -164,15 +167,19 @@ namespace WAUMod.Tests
                 String output;
                 for (Int32 i = 0; i < 12; i++)
                 {
-                    wow.Write(null, "Foo/.source", "<item><title>Foo</title><version>" + i + "</version></item>");
+                    wow.Write(null, "Foo/.source", SOURCE_DECLARATION + "<item><title>Foo</title><version>" + i + "</version></item>",
+                        "Bar/.source", SOURCE_DECLARATION + "<item><title>Bar</title></item>");
                     Assert.Equal(0, wow.Run(out output, "backup"));
                 }
 
                 String backups = Path.Combine(wow.Root, "WauBackups");
                 Assert.Equal(11, Directory.GetFiles(backups).Length);
                 Assert.True(File.Exists(Path.Combine(backups, "backup010.xml.gz")));
-                using (StreamReader newest = new StreamReader(new GZipInputStream(File.OpenRead(Path.Combine(backups, "backup000.xml.gz")))))
-                    Assert.Contains("<version>11</version>", newest.ReadToEnd());
+                XmlDocument newest = new XmlDocument();
+                using (Stream gz = new GZipInputStream(File.OpenRead(Path.Combine(backups, "backup000.xml.gz"))))
+                    newest.Load(gz);
+                Assert.Equal(2, newest.SelectNodes("/wau/item").Count);
+                Assert.Equal("11", newest.SelectSingleNode("/wau/item[title='Foo']/version").InnerText);
             }
         }
 
