@@ -174,9 +174,9 @@ namespace WAUMod
                 String name = String.Format("backup{0:000}.xml.gz", 0);
                 File.Delete(Path.Combine(basef, name));
                 StreamWriter sw = new System.IO.StreamWriter(Path.Combine(basef, name));
-                GZipOutputStream newVersionFileCompress = new GZipOutputStream(sw.BaseStream);
+                GZipOutputStream backupFileCompress = new GZipOutputStream(sw.BaseStream);
 
-                using (XmlWriter xr = new XmlTextWriter(newVersionFileCompress, Encoding.UTF8))
+                using (XmlWriter xr = new XmlTextWriter(backupFileCompress, Encoding.UTF8))
                 {
                     xr.WriteStartDocument();
                     xr.WriteStartElement("wau");
@@ -210,7 +210,6 @@ namespace WAUMod
             {
                 if (Directory.Exists(sourceDir))
                 {
-                    String addonXMLFile = Path.Combine(sourceDir, ADDON_SOURCE_INFO_FILE);
                     theSource = GetAddonObject(addonName);
                 }
             }
@@ -382,7 +381,7 @@ namespace WAUMod
                     foreach (String s in associatedExts)
                         if (WowEnvironment.IsInstalled(Path.GetExtension(s).Substring(1)))
                         {
-                            Program.LogDbg("Part of package: " + associatedExts[0].ToString());
+                            Program.LogDbg("Part of package: " + associatedExts[0]);
                             return s;
                         }
                 }
@@ -498,11 +497,11 @@ namespace WAUMod
                 if (Directory.Exists(sourceDir))
                 {
                     // Fetch from the Add-On Source File
-                    rssAddonItem x = GetAddonObject(addonName);
+                    rssAddonItem addonItem = GetAddonObject(addonName);
 
-                    if (x != null)
+                    if (addonItem != null)
                     {
-                        VersionNumber vn2 = WowAceFilesServer.GetAddonRevision(x);
+                        VersionNumber vn2 = WowAceFilesServer.GetAddonRevision(addonItem);
                         if (vn2 > vn)
                             vn = vn2;
                     }
@@ -530,12 +529,12 @@ namespace WAUMod
         }
 
         /// <remarks>
-        /// Things I have accomplished in this file.
-        /// 1. Extracts ZIP (DONE)
-        /// 2. Validates it was extracted OK (DONE)
-        /// 3. Saves Source (DONE)
-        /// 4. Unpacks Addons (DONE)
-        /// 5. Set Revision Number (DONE)
+        /// Steps of the install.
+        /// 1. Extracts ZIP
+        /// 2. Validates it was extracted OK
+        /// 3. Saves Source
+        /// 4. Unpacks Addons
+        /// 5. Set Revision Number
         /// </remarks>
         private static void _InstallAddon(String zipFile, String addonName, rssAddonItem addonSource, TextWriter feedback, ICollection<String> list, Object oLock)
         {
@@ -574,12 +573,12 @@ namespace WAUMod
                         List<String> unpackedFiles = pl.Install();
                         lock (oLock)
                         {
-                            foreach (String fileButt in unpackedFiles)
+                            foreach (String unpackedFile in unpackedFiles)
                             {
-                                if (WowAceFilesServer.FilesLookup.ContainsKey(fileButt))
+                                if (WowAceFilesServer.FilesLookup.ContainsKey(unpackedFile))
                                 {
-                                    Program.LogDbg("Queuing: " + fileButt);
-                                    list.Add(fileButt);
+                                    Program.LogDbg("Queuing: " + unpackedFile);
+                                    list.Add(unpackedFile);
                                 }
                             }
                         }
@@ -697,7 +696,7 @@ namespace WAUMod
         }
         #endregion
 
-        #region Empty String List Empire
+        #region Empty String List
         static List<String> EMPTY_LIST = new List<string>(0);
         #endregion
 
