@@ -11,11 +11,11 @@ namespace WAUMod {
 		private List<DirectoryInfo> _files = new List<DirectoryInfo>();
 		private string _addonDirName;
 		private DirectoryInfo _dir;
-		private TextWriter _t;
+		private TextWriter _feedback;
 
-		public PseudoBatchFiles(string addonDir, TextWriter t) {
+		public PseudoBatchFiles(string addonDir, TextWriter feedback) {
 			try {
-				_t = t;
+				_feedback = feedback;
 				_addonDirName = addonDir;
 				_dir = new DirectoryInfo(WowEnvironment.GetAddonDirectory(addonDir));
 				string[] list = null;
@@ -45,10 +45,10 @@ namespace WAUMod {
 
 		public static string GetFileListName(string addonDir) {
 			DirectoryInfo _dir = new DirectoryInfo(WowEnvironment.GetAddonDirectory(addonDir));
-			string newWinFile = Path.Combine(_dir.FullName, WAU_FILE_LIST_NAME_NEW);
-			if (File.Exists(newWinFile)) return newWinFile;
-			string oldWinFile = Path.Combine(_dir.FullName, WAU_FILE_LIST_NAME_OLD);
-			if (File.Exists(oldWinFile)) return oldWinFile;
+			string newListFile = Path.Combine(_dir.FullName, WAU_FILE_LIST_NAME_NEW);
+			if (File.Exists(newListFile)) return newListFile;
+			string oldListFile = Path.Combine(_dir.FullName, WAU_FILE_LIST_NAME_OLD);
+			if (File.Exists(oldListFile)) return oldListFile;
 			return null;
 		}
 
@@ -141,7 +141,7 @@ namespace WAUMod {
 						if (!WowEnvironment.SupportsPackOperation(WowEnvironment.PackOperation.PACK, destination.Name)) {
 							destination.MoveTo(oldFile.FullName);
 						} else {
-							WowEnvironment.UninstallAddon(destination.Name, _t, result, oLock);
+							WowEnvironment.UninstallAddon(destination.Name, _feedback, result, oLock);
 						}
 					}
 				} catch (Exception ex) {
