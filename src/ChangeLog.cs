@@ -63,17 +63,17 @@ namespace WAUMod {
 			string Template = "<html><head></head><body><h1><center>Changelog</center></h1><p /><p />%Content%</body></html>";
 			string AddonTemplate = "<hr /><h3>%AddonName% - Changes from %OldRev% to %NewRev%</h3>";
 			string ChangeLogTemplate = "<p />";
-			string AddonXML = "";
+			string AddonHtml = "";
 
 			foreach (AddonInfo Info in ChangeLog.Addons) {
 				// Only AddOns for which a newer version was downloaded get an entry.
 				if (Info.NewVersion.Major > Info.OldVersion.Major) {
-					string AddonXML1 = AddonTemplate.Replace("%AddonName%", Info.Name);
-					AddonXML1 = AddonXML1.Replace("%OldRev%", string.Format("{0}", Info.OldVersion.Major));
-					AddonXML1 = AddonXML1.Replace("%NewRev%", string.Format("{0}", Info.NewVersion.Major));
-					AddonXML += AddonXML1;
+					string ChangesHtml = AddonTemplate.Replace("%AddonName%", Info.Name);
+					ChangesHtml = ChangesHtml.Replace("%OldRev%", string.Format("{0}", Info.OldVersion.Major));
+					ChangesHtml = ChangesHtml.Replace("%NewRev%", string.Format("{0}", Info.NewVersion.Major));
+					AddonHtml += ChangesHtml;
 
-					AddonXML1 = string.Empty;
+					ChangesHtml = string.Empty;
 					string rev = string.Empty;
 					string ulTemplate = string.Empty;
 					string[] changeLog = GetChangeLogInfo(Info);
@@ -88,28 +88,28 @@ namespace WAUMod {
 								if (data[0] == 'r' && UInt32.TryParse(data.Substring(1, data.IndexOf("|") - 2).Trim(), out num)) {
 									if (ulTemplate != "") {
 
-										rev = rev + ulTemplate.Replace("%Changes%", AddonXML1);
-										AddonXML1 = string.Empty;
+										rev = rev + ulTemplate.Replace("%Changes%", ChangesHtml);
+										ChangesHtml = string.Empty;
 									}
 									ulTemplate = "<ul><li>" + data + "</li>%Changes%</ul>";
 									continue;
 								}
 							}
-							AddonXML1 = AddonXML1 + "<li>" + data + "</li>";
+							ChangesHtml = ChangesHtml + "<li>" + data + "</li>";
 						}
 
 						// Note: This is actually a result of concatinating all the revisions, putting the newest first.
 						// A nested list is created with each revision being a list item, and changes to that revision being nested in that revision as unordered lists.
 						// add in the last list of changes at the end
-						rev = rev + ulTemplate.Replace("%Changes%", AddonXML1) + ChangeLogTemplate;
+						rev = rev + ulTemplate.Replace("%Changes%", ChangesHtml) + ChangeLogTemplate;
 
-						AddonXML += rev;
+						AddonHtml += rev;
 
 						ulTemplate = string.Empty;
 					}
 				}
 			}
-			Template = Template.Replace("%Content%", AddonXML);
+			Template = Template.Replace("%Content%", AddonHtml);
 			File.WriteAllText(fileName, Template);
 		}
 	}
