@@ -128,7 +128,6 @@ namespace WAUMod
                 Object extractFolder = shellObjectType.InvokeMember("NameSpace", BindingFlags.InvokeMethod, null, shellObject, new Object[] { destinationFolder });
 
                 Type folderType = Type.GetTypeFromCLSID(new Guid("BBCBDE60-C3FF-11CE-8350-444553540000"));
-                Type.GetTypeFromCLSID(new Guid("744129E0-CBE5-11CE-8350-444553540000"));
 
                 Object folderItems = folderType.InvokeMember("Items", BindingFlags.InvokeMethod, null, zipFolder, new object[] { });
 
